@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ScanRepeater.Sender.Protocol;
 
 namespace ScanRepeater.Sender;
 

@@ -90,7 +90,7 @@ internal sealed class SenderClient : IAsyncDisposable
                 StatusChanged?.Invoke("Подключение...");
                 using TcpClient tcp = new() { NoDelay = true };
                 await tcp.ConnectAsync(settings.ServerHost, settings.TcpPort, cancellationToken);
-                await using NetworkStream stream = tcp.GetStream();
+                using NetworkStream stream = tcp.GetStream();
 
                 await WireProtocol.WriteAsync(stream, new WireMessage
                 {
@@ -212,6 +212,9 @@ internal sealed class SenderClient : IAsyncDisposable
     private async Task ReadLoopAsync(NetworkStream stream, CancellationToken cancellationToken)
     {
         DateTime nextPing = DateTime.UtcNow.AddSeconds(10);
+        // A frame read stays pending across pings: a cancelled socket read under Mono still takes
+        // the next bytes, and the frame they begin would be lost.
+        Task<WireMessage?>? pendingRead = null;
         while (!cancellationToken.IsCancellationRequested)
         {
             using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -233,7 +236,9 @@ internal sealed class SenderClient : IAsyncDisposable
             readCts.CancelAfter(timeout);
             try
             {
-                WireMessage? message = await WireProtocol.ReadAsync(stream, readCts.Token);
+                pendingRead ??= WireProtocol.ReadAsync(stream, cancellationToken);
+                WireMessage? message = await pendingRead.WaitAsync(readCts.Token);
+                pendingRead = null;
                 if (message is null)
                 {
                     break;

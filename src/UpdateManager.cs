@@ -1,4 +1,142 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.Json;
+
 namespace ScanRepeater.Sender;
+
+/// <summary>
+/// Finds a newer sender build in the LAN server's manifest and, when set, an internet manifest;
+/// downloads and checks it, then hands over to UpdateBootstrap in the new file.
+/// </summary>
+internal static class UpdateManager
+{
+    public const string ProductId = "scan-repeater-sender";
+    public const string LanManifestPath = "/updates/manifest.json";
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    public static string CurrentVersion { get; } = typeof(UpdateManager).Assembly.GetName().Version!.ToString(3);
+
+    public static Uri BuildLanManifestUri(string host, int apiPort) =>
+        new UriBuilder(Uri.UriSchemeHttp, host, apiPort, LanManifestPath).Uri;
+
+    /// <summary>
+    /// Null for a blank field. Anything but an absolute http or https address throws.
+    /// </summary>
+    public static Uri? ParseInternetManifestUri(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        if (Uri.TryCreate(text!.Trim(), UriKind.Absolute, out Uri? uri) &&
+            (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+            return uri;
+        throw new FormatException("адрес манифеста должен быть http или https: " + text);
+    }
+
+    /// <summary>
+    /// Reads both manifests. A source that fails is named in the summary and the other still
+    /// counts; of equal versions the LAN one is kept.
+    /// </summary>
+    public static async Task<UpdateCheckResult> CheckAsync(Uri lan, Uri? internet, CancellationToken token)
+    {
+        var sources = new List<(string Name, Uri Uri)> { ("LAN", lan) };
+        if (internet != null) sources.Add(("Интернет", internet));
+        Version current = Version.Parse(CurrentVersion);
+        AvailableUpdate? best = null;
+        var failures = new List<string>();
+        foreach (var (name, uri) in sources)
+        {
+            try
+            {
+                string json = await Http.GetStringAsync(uri).WaitAsync(token);
+                var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                UpdateProduct? product = manifest?.Products.FirstOrDefault(p => string.Equals(p.Id, ProductId, StringComparison.OrdinalIgnoreCase));
+                if (product == null || !Version.TryParse(product.Version, out Version? version)) continue;
+                if (version <= current || (best != null && version <= best.ParsedVersion)) continue;
+                best = new AvailableUpdate(product.Version, name, new Uri(uri, product.Url), product.FileName, product.Size, product.Sha256, version);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
+            {
+                failures.Add($"{name}: {ex.Message}");
+            }
+        }
+        string summary = best != null
+            ? $"Доступна версия {best.Version} ({best.Source})"
+            : failures.Count < sources.Count ? $"Установлена последняя версия {CurrentVersion}" : "Обновления недоступны";
+        if (failures.Count > 0) summary += "; ошибка " + string.Join("; ", failures);
+        return new UpdateCheckResult(best, summary);
+    }
+
+    /// <summary>
+    /// A file whose size or SHA-256 differs from the manifest is deleted and throws.
+    /// </summary>
+    public static async Task<string> DownloadAndVerifyAsync(AvailableUpdate update, CancellationToken token)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "ScanRepeater", "Updates", update.Version);
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, Path.GetFileName(update.FileName));
+        byte[] data = await Http.GetByteArrayAsync(update.Url).WaitAsync(token);
+        File.WriteAllBytes(path, data);
+        string actual = Convert.ToHexString(SHA256.HashData(data));
+        if (data.LongLength != update.Size || !string.Equals(actual, update.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(path);
+            throw new InvalidDataException($"SHA-256 или размер не совпадает ({update.FileName})");
+        }
+        return path;
+    }
+
+    /// <summary>
+    /// Starts the downloaded build with the update switch; it waits for this process to end and
+    /// replaces this program's file.
+    /// </summary>
+    public static void LaunchApply(string packagePath)
+    {
+        string target = Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
+        Process.Start(new ProcessStartInfo(packagePath,
+            $"{UpdateBootstrap.ApplySwitch} \"{target}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
+    }
+}
+
+internal sealed record AvailableUpdate(string Version, string Source, Uri Url, string FileName, long Size, string Sha256, Version ParsedVersion);
+
+internal sealed record UpdateCheckResult(AvailableUpdate? Selected, string Summary);
+
+/// <summary>
+/// Runs in the downloaded build: --apply-update "target" pid waits for that process, copies this
+/// file over the target and starts it.
+/// </summary>
+internal static class UpdateBootstrap
+{
+    public const string ApplySwitch = "--apply-update";
+
+    public static bool TryHandle(string[] args)
+    {
+        if (args.Length < 3 || !string.Equals(args[0], ApplySwitch, StringComparison.OrdinalIgnoreCase)) return false;
+        string target = args[1];
+        try
+        {
+            using Process old = Process.GetProcessById(int.Parse(args[2]));
+            old.WaitForExit(30000);
+        }
+        catch (ArgumentException) { }
+        string self = Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                File.Copy(self, target, true);
+                break;
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(500);
+            }
+        }
+        Process.Start(new ProcessStartInfo(target) { UseShellExecute = false });
+        return true;
+    }
+}
 
 /// <summary>
 /// Empty defaults keep the properties non-null when the manifest omits a field.

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 
-namespace ScanRepeater.Sender;
+namespace ScanRepeater.Sender.Protocol;
 
 /// <summary>
 /// Serialized with web defaults, so names are camelCase on the wire and matched case-insensitively

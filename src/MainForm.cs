@@ -496,9 +496,13 @@ internal sealed class MainForm : Form
             _updateStatus.Text = "SHA-256 проверен. Перезапуск…";
             UpdateManager.LaunchApply(packagePath);
             // Marks the close as a real exit so FormClosing does not hide to the tray. Close is
-            // posted so it runs after this handler.
+            // posted so it runs after this handler. The settings dialog that runs the check is
+            // hidden first; under Mono its modal loop keeps this form disabled, and so deaf to
+            // Close, until the loop has ended.
             _exitRequested = true;
-            BeginInvoke(Close);
+            _ui?.Show("home", "Главная");
+            if (Enabled) BeginInvoke(Close);
+            else EnabledChanged += (_, _) => BeginInvoke(Close);
         }
         catch (Exception ex)
         {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 
 namespace ScanRepeater.Installation;
 
@@ -21,7 +20,7 @@ internal static class SelfInstaller
             return true;
         }
 
-        string exePath = Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
+        string exePath = ScanRepeater.Sender.UpdateManager.ProgramPath;
         string sourceFolder = Path.GetDirectoryName(Path.GetFullPath(exePath))!;
         if (!string.Equals(sourceFolder.TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(installFolder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
         {

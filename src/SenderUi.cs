@@ -302,14 +302,17 @@ internal sealed class SenderUi
         settings.Controls.Add(tabs);
         settings.Controls.Add(footer);
         // A user close is turned into a hide so this single instance survives. Other close
-        // reasons, such as shutdown or the owner closing, proceed normally.
+        // reasons, such as shutdown or the owner closing, proceed normally, and so does the close
+        // that ends the modal loop of the hidden dialog: under Mono it enables the owner again
+        // only when it carries a DialogResult.
         settings.FormClosing += (_, e) =>
         {
-            if (e.CloseReason == CloseReason.UserClosing)
+            if (e.CloseReason == CloseReason.UserClosing && settings.Visible)
             {
                 e.Cancel = true;
                 settings.Hide();
             }
+            else if (settings.Modal) settings.DialogResult = DialogResult.Cancel;
         };
         _settingsForm = settings;
     }

@@ -18,6 +18,11 @@ internal static class UpdateManager
 
     public static string CurrentVersion { get; } = typeof(UpdateManager).Assembly.GetName().Version!.ToString(3);
 
+    /// <summary>
+    /// This program's file. Under Mono, Environment.ProcessPath names the mono binary instead.
+    /// </summary>
+    public static string ProgramPath => typeof(UpdateManager).Assembly.Location;
+
     public static Uri BuildLanManifestUri(string host, int apiPort) =>
         new UriBuilder(Uri.UriSchemeHttp, host, apiPort, LanManifestPath).Uri;
 
@@ -62,8 +67,8 @@ internal static class UpdateManager
         }
         string summary = best != null
             ? $"Доступна версия {best.Version} ({best.Source})"
-            : failures.Count < sources.Count ? $"Установлена последняя версия {CurrentVersion}" : "Обновления недоступны";
-        if (failures.Count > 0) summary += "; ошибка " + string.Join("; ", failures);
+            : failures.Count < sources.Count ? $"Установлена последняя версия {CurrentVersion}" : "Не удалось проверить обновления";
+        if (failures.Count > 0) summary += "; ошибка: " + string.Join("; ", failures);
         return new UpdateCheckResult(best, summary);
     }
 
@@ -72,9 +77,9 @@ internal static class UpdateManager
     /// </summary>
     public static async Task<string> DownloadAndVerifyAsync(AvailableUpdate update, CancellationToken token)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "ScanRepeater", "Updates", update.Version);
-        Directory.CreateDirectory(folder);
-        string path = Path.Combine(folder, Path.GetFileName(update.FileName));
+        // Saved beside the running program, where the libraries it loads at start are found.
+        string folder = Path.GetDirectoryName(ProgramPath)!;
+        string path = Path.Combine(folder, "update-" + Path.GetFileName(update.FileName));
         byte[] data = await Http.GetByteArrayAsync(update.Url).WaitAsync(token);
         File.WriteAllBytes(path, data);
         string actual = Convert.ToHexString(SHA256.HashData(data));
@@ -92,9 +97,8 @@ internal static class UpdateManager
     /// </summary>
     public static void LaunchApply(string packagePath)
     {
-        string target = Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
-        Process.Start(new ProcessStartInfo(packagePath,
-            $"{UpdateBootstrap.ApplySwitch} \"{target}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(packagePath,
+            $"{UpdateBootstrap.ApplySwitch} \"{ProgramPath}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
     }
 }
 
@@ -117,15 +121,16 @@ internal static class UpdateBootstrap
         try
         {
             using Process old = Process.GetProcessById(int.Parse(args[2]));
-            old.WaitForExit(30000);
+            // Polled: under Mono, WaitForExit returns at once for a process this one did not start.
+            for (var waited = Stopwatch.StartNew(); !old.HasExited && waited.ElapsedMilliseconds < 30000;)
+                Thread.Sleep(200);
         }
         catch (ArgumentException) { }
-        string self = Assembly.GetEntryAssembly()?.Location ?? Application.ExecutablePath;
         for (int attempt = 0; ; attempt++)
         {
             try
             {
-                File.Copy(self, target, true);
+                File.Copy(UpdateManager.ProgramPath, target, true);
                 break;
             }
             catch (IOException) when (attempt < 20)

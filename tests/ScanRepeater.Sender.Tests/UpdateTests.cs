@@ -102,14 +102,14 @@ public sealed class UpdateTests
     {
         Assert.False(UpdateBootstrap.TryHandle(["--startup"]));
 
-        using Process ended = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
-        ended.WaitForExit();
+        using Process old = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false })!;
         string target = Path.Combine(Path.GetDirectoryName(UpdateManager.ProgramPath)!, "update-target.exe");
         File.WriteAllText(target, "old build");
         using var running = new RunningSender();
 
-        Assert.True(UpdateBootstrap.TryHandle([UpdateBootstrap.ApplySwitch, target, ended.Id.ToString()]));
+        Assert.True(UpdateBootstrap.TryHandle([UpdateBootstrap.ApplySwitch, target, old.Id.ToString()]));
 
+        Assert.True(old.HasExited, "the switch did not wait for the old program to end");
         Assert.Equal(File.ReadAllBytes(UpdateManager.ProgramPath), File.ReadAllBytes(target));
         TestSupport.WaitUntil(() => running.Activations == 1, 30000);
         File.Delete(target);

@@ -5,12 +5,16 @@ namespace ScanRepeater.Sender.Tests;
 public sealed class UserDataTests
 {
     [Fact]
-    public async Task Settings_saved_in_the_dialog_show_again_at_the_next_start()
+    public void Settings_saved_in_the_dialog_show_again_at_the_next_start()
     {
         new AppSettings { ServerHost = "localhost", TcpPort = 1, AutoCheckUpdates = false }.Save();
         using (var first = new UiThread(() => new MainForm()))
         {
-            await first.Invoke(() =>
+            // «Настройки» opens the dialog modally; the test goes on while its loop runs.
+            first.Form.BeginInvoke(() => TestSupport.Call(TestSupport.Field<SenderUi>(first.Form, "_ui"), "OpenSettings"));
+            Form? dialog = null;
+            TestSupport.WaitUntil(() => (dialog = first.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))) != null);
+            first.Invoke(() =>
             {
                 TestSupport.Field<TextBox>(first.Form, "_serverHost").Text = " scan-host ";
                 TestSupport.Field<NumericUpDown>(first.Form, "_tcpPort").Value = 5000;
@@ -21,8 +25,10 @@ public sealed class UserDataTests
                 TestSupport.Field<TextBox>(first.Form, "_internetUpdateUrl").Text = "https://updates.invalid/manifest.json";
                 TestSupport.Field<CheckBox>(first.Form, "_minimizeToTray").Checked = false;
                 TestSupport.Field<ComboBox>(first.Form, "_scannerLayout").SelectedIndex = 1;
-                return (Task)TestSupport.Call(first.Form, "ApplyAsync")!;
+                Find(dialog!, "Сохранить").PerformClick();
             });
+            // Saving closes the dialog and gives the main window back.
+            TestSupport.WaitUntil(() => first.Invoke(() => first.Form.Enabled && !dialog!.Visible));
         }
 
         using var second = new UiThread(() => new MainForm());
@@ -41,6 +47,10 @@ public sealed class UserDataTests
         });
         Assert.Contains("Настройки сохранены", File.ReadAllText(Path.Combine(UserDataLayout.LocalFolder, "sender.log")));
     }
+
+    private static Button Find(Control root, string text) => root is Button button && button.Text == text
+        ? button
+        : root.Controls.Cast<Control>().Select(child => Find(child, text)).FirstOrDefault(found => found != null)!;
 
     [Fact]
     public void A_malformed_settings_file_gives_the_defaults_and_one_lasting_client_id()

@@ -68,23 +68,16 @@ internal sealed class SingleInstanceGuard : IDisposable
         {
             while (!_cts.IsCancellationRequested)
             {
+                using NamedPipeServerStream server = _server ??= NewServer(_pipeName);
                 try
                 {
-                    NamedPipeServerStream server = _server ?? NewServer(_pipeName);
-                    _server = server;
                     await server.WaitForConnectionAsync(_cts.Token);
-                    int request = await Task.Run(server.ReadByte, _cts.Token);
-                    _server = null;
-                    server.Dispose();
-                    if (request == 1 && !owner.IsDisposed) owner.BeginInvoke(onActivate);
+                    // A later start writes one byte; one that broke off reads as -1.
+                    if (server.ReadByte() == 1 && !owner.IsDisposed) owner.BeginInvoke(onActivate);
                 }
-                catch (OperationCanceledException) { return; }
-                catch (Exception) when (!_cts.IsCancellationRequested)
-                {
-                    _server?.Dispose();
-                    _server = null;
-                    await Task.Delay(200);
-                }
+                catch (Exception) when (_cts.IsCancellationRequested) { return; }
+                catch (IOException) { }
+                finally { _server = null; }
             }
         });
     }

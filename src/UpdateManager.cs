@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -126,18 +125,7 @@ internal static class UpdateBootstrap
                 Thread.Sleep(200);
         }
         catch (ArgumentException) { }
-        for (int attempt = 0; ; attempt++)
-        {
-            try
-            {
-                File.Copy(UpdateManager.ProgramPath, target, true);
-                break;
-            }
-            catch (IOException) when (attempt < 20)
-            {
-                Thread.Sleep(500);
-            }
-        }
+        File.Copy(UpdateManager.ProgramPath, target, true);
         Process.Start(new ProcessStartInfo(target) { UseShellExecute = false });
         return true;
     }

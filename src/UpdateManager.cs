@@ -56,8 +56,8 @@ internal static class UpdateManager
                 var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 UpdateProduct? product = manifest?.Products.FirstOrDefault(p => string.Equals(p.Id, ProductId, StringComparison.OrdinalIgnoreCase));
                 if (product == null || !Version.TryParse(product.Version, out Version? version)) continue;
-                if (version <= current || (best != null && version <= best.ParsedVersion)) continue;
-                best = new AvailableUpdate(product.Version, name, new Uri(uri, product.Url), product.FileName, product.Size, product.Sha256, version);
+                if (version <= current || (best != null && version <= Version.Parse(best.Version))) continue;
+                best = new AvailableUpdate(product.Version, name, new Uri(uri, product.Url), product.FileName, product.Size, product.Sha256);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
             {
@@ -101,7 +101,7 @@ internal static class UpdateManager
     }
 }
 
-internal sealed record AvailableUpdate(string Version, string Source, Uri Url, string FileName, long Size, string Sha256, Version ParsedVersion);
+internal sealed record AvailableUpdate(string Version, string Source, Uri Url, string FileName, long Size, string Sha256);
 
 internal sealed record UpdateCheckResult(AvailableUpdate? Selected, string Summary);
 

@@ -6,7 +6,6 @@ namespace ScanRepeater.Common;
 /// </summary>
 internal static class UserDataLayout
 {
-    private const string RelativePath = @"RenreVik\Scan Repeater";
     private static readonly string[] SenderFiles = ["sender-settings.json", "sender-pending.json", "sender.log"];
 
     public static string LocalFolder => Folder(Environment.SpecialFolder.LocalApplicationData);
@@ -19,7 +18,6 @@ internal static class UserDataLayout
     {
         string oldFolder = Folder(Environment.SpecialFolder.ApplicationData);
         string newFolder = LocalFolder;
-        if (string.Equals(oldFolder, newFolder, StringComparison.OrdinalIgnoreCase)) return;
         foreach (string file in SenderFiles)
         {
             try
@@ -35,5 +33,5 @@ internal static class UserDataLayout
     }
 
     private static string Folder(Environment.SpecialFolder root) =>
-        Path.Combine(Environment.GetFolderPath(root), RelativePath.Replace('\\', Path.DirectorySeparatorChar));
+        Path.Combine(Environment.GetFolderPath(root), "RenreVik", "Scan Repeater");
 }

@@ -583,9 +583,11 @@ internal sealed class MainForm : Form
 
     private void RestoreFromTray()
     {
-        ShowInTaskbar = true;
+        // Shown before the taskbar flag is set, as Program's activation does: under Mono a hidden
+        // minimized form whose handle the flag recreated stayed blank or unmapped.
         Show();
         WindowState = FormWindowState.Normal;
+        ShowInTaskbar = true;
         Activate();
         _trayIcon.Visible = false;
     }

@@ -33,6 +33,9 @@ internal static class Program
 
         ApplicationConfiguration.Initialize();
         var form = new MainForm();
+        // Put in the tray before the handle exists: a hidden form minimized after that gets its
+        // window shown, blank, under Mono.
+        if (startup) form.StartInTray();
         // Reading Handle creates the window handle before the runtime and activation listener
         // start, even when the form stays hidden in the tray.
         _ = form.Handle;
@@ -40,7 +43,6 @@ internal static class Program
         single.StartActivationListener(form, ShowFromActivation);
         if (startup)
         {
-            form.StartInTray();
             // A bare context keeps the form hidden, and closing the form still ends the message
             // loop.
             var context = new ApplicationContext();

@@ -96,7 +96,7 @@ internal static class UpdateManager
     /// </summary>
     public static void LaunchApply(string packagePath)
     {
-                Process.Start(new ProcessStartInfo(packagePath,
+        Process.Start(new ProcessStartInfo(packagePath,
             $"{UpdateBootstrap.ApplySwitch} \"{ProgramPath}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
     }
 }

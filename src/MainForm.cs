@@ -378,8 +378,9 @@ internal sealed class MainForm : Form
     {
         _detecting = true;
         SetScannerStatus("Ожидание: отсканируйте любой код нужным сканером…", Color.FromArgb(37, 99, 235));
-        // Clearing focus keeps the test scan from being typed into a settings field.
-        ActiveControl = null;
+        // Focus moves to the read-only device id, so the test scan is not typed into a settings
+        // field and its Enter does not press this button again.
+        _scannerDeviceId.Focus();
         AddLog("Scanner detection started");
     }
 

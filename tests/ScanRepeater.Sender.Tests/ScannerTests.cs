@@ -121,12 +121,10 @@ public sealed class ScannerTests : IClassFixture<ScannerFixture>
         // «Определить сканер» is clicked in the settings dialog; the scan's keys then also reach
         // the focused control there, as any keyboard's keys do.
         Form main = _sender.Ui.Form;
-        main.BeginInvoke(() => TestSupport.Call(TestSupport.Field<SenderUi>(main, "_ui"), "OpenSettings"));
-        Form? dialog = null;
-        TestSupport.WaitUntil(() => (dialog = _sender.Ui.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))) != null);
+        Form dialog = _sender.Ui.OpenSettings();
         _sender.Ui.Invoke(() =>
         {
-            dialog!.Controls.OfType<TabControl>().Single().SelectedIndex = 1;
+            dialog.Controls.OfType<TabControl>().Single().SelectedIndex = 1;
             Button detect = TestSupport.Field<Button>(main, "_detectScanner");
             detect.Focus();
             detect.PerformClick();
@@ -135,13 +133,13 @@ public sealed class ScannerTests : IClassFixture<ScannerFixture>
         _sender.Ui.Invoke(() =>
         {
             // WM_KEYDOWN of Enter, as the message loop hands it to the focused control.
-            var enter = Message.Create(dialog!.ActiveControl!.Handle, 0x0100, (IntPtr)Keys.Enter, IntPtr.Zero);
+            var enter = Message.Create(dialog.ActiveControl!.Handle, 0x0100, (IntPtr)Keys.Enter, IntPtr.Zero);
             dialog.ActiveControl.PreProcessMessage(ref enter);
         });
         Assert.Equal("d", _sender.Server.NextScan().Value);
         // That Enter does not start another detection that the next keyboard would win.
         Assert.StartsWith("Выбран", _sender.Ui.Invoke(() => TestSupport.Field<Label>(main, "_scannerStatus").Text));
-        _sender.Ui.Invoke(dialog!.Hide);
+        _sender.Ui.Invoke(dialog.Hide);
         TestSupport.WaitUntil(() => _sender.Ui.Invoke(() => main.Enabled));
         Assert.Equal(_sender.OtherKeyboard.DeviceName, AppSettings.Load().ScannerDeviceName);
         Assert.Equal(_sender.OtherKeyboard.DeviceName, _sender.Ui.Invoke(() => TestSupport.Field<TextBox>(_sender.Ui.Form, "_scannerDeviceId").Text));

@@ -72,6 +72,17 @@ internal sealed class UiThread : IDisposable
 
     public void Invoke(Action action) => Form.Invoke(action);
 
+    /// <summary>
+    /// «Настройки»: opens the settings dialog modally and returns it while its loop runs.
+    /// </summary>
+    public Form OpenSettings()
+    {
+        Form.BeginInvoke(() => TestSupport.Call(TestSupport.Field<SenderUi>(Form, "_ui"), "OpenSettings"));
+        Form? dialog = null;
+        TestSupport.WaitUntil(() => (dialog = Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))) != null);
+        return dialog!;
+    }
+
     public void Dispose()
     {
         // RequestExit is the tray's Exit: a real close, not a hide to the tray.

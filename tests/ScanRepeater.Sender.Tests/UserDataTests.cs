@@ -10,10 +10,7 @@ public sealed class UserDataTests
         new AppSettings { ServerHost = "localhost", TcpPort = 1, AutoCheckUpdates = false }.Save();
         using (var first = new UiThread(() => new MainForm()))
         {
-            // «Настройки» opens the dialog modally; the test goes on while its loop runs.
-            first.Form.BeginInvoke(() => TestSupport.Call(TestSupport.Field<SenderUi>(first.Form, "_ui"), "OpenSettings"));
-            Form? dialog = null;
-            TestSupport.WaitUntil(() => (dialog = first.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))) != null);
+            Form dialog = first.OpenSettings();
             first.Invoke(() =>
             {
                 TestSupport.Field<TextBox>(first.Form, "_serverHost").Text = " scan-host ";
@@ -25,10 +22,10 @@ public sealed class UserDataTests
                 TestSupport.Field<TextBox>(first.Form, "_internetUpdateUrl").Text = "https://updates.invalid/manifest.json";
                 TestSupport.Field<CheckBox>(first.Form, "_minimizeToTray").Checked = false;
                 TestSupport.Field<ComboBox>(first.Form, "_scannerLayout").SelectedIndex = 1;
-                Find(dialog!, "Сохранить").PerformClick();
+                Find(dialog, "Сохранить").PerformClick();
             });
             // Saving closes the dialog and gives the main window back.
-            TestSupport.WaitUntil(() => first.Invoke(() => first.Form.Enabled && !dialog!.Visible));
+            TestSupport.WaitUntil(() => first.Invoke(() => first.Form.Enabled && !dialog.Visible));
         }
 
         using var second = new UiThread(() => new MainForm());

@@ -13,6 +13,7 @@ internal sealed class SingleInstanceGuard : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private NamedPipeServerStream? _server;
     private NamedPipeClientStream? _client;
+    private Task? _listener;
 
     private SingleInstanceGuard(string name) =>
         _pipeName = name + "." + Environment.UserName;
@@ -64,7 +65,7 @@ internal sealed class SingleInstanceGuard : IDisposable
     public void StartActivationListener(Control owner, Action onActivate)
     {
         if (!IsPrimary) return;
-        Task.Run(async () =>
+        _listener = Task.Run(async () =>
         {
             while (!_cts.IsCancellationRequested)
             {
@@ -89,6 +90,9 @@ internal sealed class SingleInstanceGuard : IDisposable
     {
         _cts.Cancel();
         _server?.Dispose();
+        // The listener may have opened its next pipe just before the cancel; the name is free
+        // only once it has ended.
+        _listener?.Wait();
         _client?.Dispose();
     }
 }

@@ -344,9 +344,9 @@ internal sealed class SenderUi
         var page = Tab("Сканер");
         var table = SettingsTable();
         scanner.Width = 390;
-        var detect2 = new FlowLayoutPanel { AutoSize = true, WrapContents = true };
-        detect2.Controls.Add(scanner); detect2.Controls.Add(refresh); detect2.Controls.Add(detect);
-        AddRow(table, "Устройство", detect2);
+        var scannerRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true };
+        scannerRow.Controls.Add(scanner); scannerRow.Controls.Add(refresh); scannerRow.Controls.Add(detect);
+        AddRow(table, "Устройство", scannerRow);
         AddRow(table, "Раскладка", layout);
         id.Width = 430;
         var deviceRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true };

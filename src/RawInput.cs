@@ -270,7 +270,7 @@ internal static class RawInput
         if (count == 0)
             return Array.Empty<RawKeyboardDevice>();
 
-        var list = new RAWINPUTDEVICELIST[(int)count];
+        var list = new RAWINPUTDEVICELIST[count];
         // The second call reports how many entries it filled, so the loop uses written rather than
         // count.
         var written = count;
